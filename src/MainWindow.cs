@@ -29,6 +29,10 @@ namespace PCPreview
 		public const double THUMBMOVEMAXV = 1600;
 		public const double THUMBMOVEACCELERATION = -400;
 		public const double THUMBMAXREFDIST = 150;
+		// Modes that the strip and its thumbnails hand each other through ForceWorkMode: album is the
+		// cleared value, work makes the receiver act at once (the strip scrolls, a thumbnail previews).
+		public const int WORKMODE_ALBUM = 0;
+		public const int WORKMODE_WORK = 1;
 		private const int PCPREVIEW_INIT_CMD = 1;
 		private const int PCPREVIEW_FILE_CMD = 2;
 		private const int POSTPCWNDMESSAGE = 32868;
@@ -816,11 +820,11 @@ namespace PCPreview
 			uint type = e.Type;
 			switch( type )
 			{
-			case TouchInput.TouchEventType.TOUCH_DOWN:
+			case TouchEventArgs.TOUCH_DOWN:
 				break;
-			case TouchInput.TouchEventType.TOUCH_MOVE:
+			case TouchEventArgs.TOUCH_MOVE:
 				break;
-			case TouchInput.TouchEventType.TOUCH_UP:
+			case TouchEventArgs.TOUCH_UP:
 				// The window closes only on touch up.
 				Exit();
 				break;
@@ -866,16 +870,16 @@ namespace PCPreview
 			uint type = e.Type;
 			switch( type )
 			{
-			case TouchInput.TouchEventType.TOUCH_DOWN:
+			case TouchEventArgs.TOUCH_DOWN:
 				this.AlbumPanelTouchDown(sender, e);
 				break;
-			case TouchInput.TouchEventType.TOUCH_MOVE:
+			case TouchEventArgs.TOUCH_MOVE:
 				this.AlbumPanelTouchMove(sender, e);
 				break;
-			case TouchInput.TouchEventType.TOUCH_UP:
+			case TouchEventArgs.TOUCH_UP:
 				this.AlbumPanelTouchUp(sender, e);
 				break;
-			case TouchInput.TouchEventType.GESTURE:
+			case TouchEventArgs.TOUCH_QUERYSYSTEMGESTURESTATUS:
 				this.AlbumPanelQueryGestureState(sender, e);
 				break;
 			}
@@ -939,7 +943,7 @@ namespace PCPreview
 							
 							element.ForceWorkMode = 1;
 							TouchEventArgs args = new TouchEventArgs(TouchInput.TouchEvent);
-							args.Type = TouchInput.TouchEventType.TOUCH_DOWN;
+							args.Type = TouchEventArgs.TOUCH_DOWN;
 							args.Location = e.Location;
 							args.Source = element;
 							TouchInput.HandlePointInfo(args);

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PCPreview
+{
+	public partial class App : Application
+	{
+	}
+}
