@@ -113,6 +113,14 @@ namespace PCPreview
 			m_AlbumPanel = FindName("AlbumPanel") as StackPanel;
 			m_AlbumPanel.AddHandler(TouchInput.TouchEvent, new RoutedEventHandler(this.AlbumPanelTouch));
 			
+			// Started with a folder path, the strip shows that folder's pictures; otherwise the
+			// window waits for the PC program's commands.
+			string[] commandArgs = Environment.GetCommandLineArgs();
+			if( commandArgs.Length > 1 )
+			{
+				this.OpenPictures(commandArgs[1]);
+			}
+			
 			Image exitImage = FindName("ExitImage") as Image;
 			exitImage.AddHandler(TouchInput.TouchEvent, new RoutedEventHandler(this.ExitTouch));
 			
@@ -400,7 +408,6 @@ namespace PCPreview
 				zoomInImage.Opacity = 1.0;
 			}
 			
-			WorkImage.ZoomWorkImage(false);
 			m_ZoomFlag = 2;
 			this.StartZoomTimer();
 		}
