@@ -118,7 +118,7 @@ namespace PCPreview
 			string[] commandArgs = Environment.GetCommandLineArgs();
 			if( commandArgs.Length > 1 )
 			{
-				this.OpenPictures(commandArgs[1]);
+				this.OpenPictures(Path.GetFullPath(commandArgs[1]));
 			}
 			
 			Image exitImage = FindName("ExitImage") as Image;
