@@ -863,10 +863,11 @@ namespace PCPreview
 			if( m_AlbumScrollSB != null )
 			{
 				Canvas tray = FindName("Tray") as Canvas;
+				// The animated margin is read before Stop drops it, so the strip stays where it is.
+				Thickness bufThickness = m_AlbumPanel.Margin;
 				m_AlbumScrollSB.Stop(tray);
 				m_AlbumScrollSB = null;
 				
-				Thickness bufThickness = m_AlbumPanel.Margin;
 				m_AlbumPanel.Margin = bufThickness;
 			}
 		}

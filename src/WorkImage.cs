@@ -549,16 +549,17 @@ namespace PCPreview
 
             Canvas workPanel = MainWindow.s_MainWindow.FindName("WorkPanel") as Canvas;
 
-            // The storyboard is stopped and its matrix copied into a new MatrixTransform. Later
-            // handlers then assign to a transform no storyboard drives.
+            // The animated matrix is copied before the storyboard is stopped, so the image keeps
+            // the pose it has reached, in a new MatrixTransform. Later handlers then assign to a
+            // transform no storyboard drives.
             if (m_WorkSB != null)
             {
-                this.m_WorkSB.Stop(workPanel);
-                this.m_WorkSB = null;
-
                 MatrixTransform mt = this.RenderTransform as MatrixTransform;
                 Matrix originalMatrix = new Matrix();
                 originalMatrix.Append(mt.Matrix);
+
+                this.m_WorkSB.Stop(workPanel);
+                this.m_WorkSB = null;
 
                 MatrixTransform nt = new MatrixTransform();
                 nt.Matrix = originalMatrix;
