@@ -204,23 +204,23 @@ namespace PCPreview
             switch (msg)
             {
                 case WM_LBUTTONDOWN:
-                    return 1;
+                    return TouchEventArgs.TOUCH_DOWN;
                 case WM_LBUTTONUP:
-                    return 3;
+                    return TouchEventArgs.TOUCH_UP;
                 case WM_MOUSEMOVE:
                     {
                         // Only this flag separates a right-drag (5) from a plain move (2).
                         // WM_MOUSEMOVE itself carries no button state here.
                         if (s_RButtonDowned)
-                            return 5;
-                        return 2;
+                            return TouchEventArgs.TOUCH_RMOVE;
+                        return TouchEventArgs.TOUCH_MOVE;
                     }
                 case WM_RBUTTONDOWN:
-                    return 4;
+                    return TouchEventArgs.TOUCH_RDOWN;
                 case WM_RBUTTONUP:
-                    return 6;
+                    return TouchEventArgs.TOUCH_RUP;
                 case WM_LBUTTONDBLCLK:
-                    return 7;
+                    return TouchEventArgs.TOUCH_LDBLCLK;
             }
             return 0;
         }
@@ -234,15 +234,15 @@ namespace PCPreview
             switch (gesture)
             {
                 case GID_BEGIN:
-                    return 101;
+                    return TouchEventArgs.TOUCH_GESTURE_BEGIN;
                 case GID_END:
-                    return 102;
+                    return TouchEventArgs.TOUCH_GESTURE_END;
                 case GID_ZOOM:
-                    return 103;
+                    return TouchEventArgs.TOUCH_GESTURE_ZOOM;
                 case GID_PAN:
-                    return 104;
+                    return TouchEventArgs.TOUCH_GESTURE_PAN;
                 case GID_ROTATE:
-                    return 105;
+                    return TouchEventArgs.TOUCH_GESTURE_ROTATE;
             }
             return 0;
         }
@@ -254,7 +254,8 @@ namespace PCPreview
         /// </summary>
         public static void HandlePointInfo(TouchEventArgs touchEvent)
         {
-            if (touchEvent.Type == 101 || touchEvent.Type == 1 || touchEvent.Type == 4)
+            if (touchEvent.Type == TouchEventArgs.TOUCH_GESTURE_BEGIN || touchEvent.Type == TouchEventArgs.TOUCH_DOWN ||
+                touchEvent.Type == TouchEventArgs.TOUCH_RDOWN)
             {
                 Point pt = touchEvent.Location;
 
@@ -265,7 +266,8 @@ namespace PCPreview
                 m_DownPoint = pt;
                 m_DownTimestamp = touchEvent.Timestamp;
             }
-            else if (touchEvent.Type == 102 || touchEvent.Type == 3 || touchEvent.Type == 6)
+            else if (touchEvent.Type == TouchEventArgs.TOUCH_GESTURE_END || touchEvent.Type == TouchEventArgs.TOUCH_UP ||
+                     touchEvent.Type == TouchEventArgs.TOUCH_RUP)
             {
                 m_UpPoint = touchEvent.Location;
                 m_UpTimestamp = touchEvent.Timestamp;
@@ -310,7 +312,7 @@ namespace PCPreview
                     TouchEventArgs touchEvent = new TouchEventArgs(TouchEvent);
 
                     // 106 marks a tablet gesture status query.
-                    touchEvent.Type = 106;
+                    touchEvent.Type = TouchEventArgs.TOUCH_QUERYSYSTEMGESTURESTATUS;
                     touchEvent.Location = point;
 
                     element.RaiseEvent(touchEvent);
@@ -342,7 +344,7 @@ namespace PCPreview
                 touchEvent.Location = m_TouchWindow.PointFromScreen(point);
                 touchEvent.Extra = gi.ullArguments;
 
-                if (touchEvent.Type == 101)
+                if (touchEvent.Type == TouchEventArgs.TOUCH_GESTURE_BEGIN)
                 {
                     s_CapturedObj = null;
                     // Retrieve the visual that was hit by relative to the main window.
@@ -371,7 +373,7 @@ namespace PCPreview
                     s_CapturedObj.RaiseEvent(touchEvent);
                 }
 
-                if (touchEvent.Type == 102)
+                if (touchEvent.Type == TouchEventArgs.TOUCH_GESTURE_END)
                 {
                     // Capture ends only on GID_END. A sequence without an end keeps routing to the
                     // old element until the next begin.
@@ -431,9 +433,10 @@ namespace PCPreview
             touchEvent.Type = TranslateMsg(msg);
             touchEvent.Location = point;
 
-            if (touchEvent.Type == 1 || touchEvent.Type == 4 || touchEvent.Type == 7)
+            if (touchEvent.Type == TouchEventArgs.TOUCH_DOWN || touchEvent.Type == TouchEventArgs.TOUCH_RDOWN ||
+                touchEvent.Type == TouchEventArgs.TOUCH_LDBLCLK)
             {
-                if (touchEvent.Type == 4)
+                if (touchEvent.Type == TouchEventArgs.TOUCH_RDOWN)
                     s_RButtonDowned = true;
 
                 s_CapturedObj = null;
@@ -476,7 +479,7 @@ namespace PCPreview
 
             // A release of either button ends capture and clears the right-button flag, even if
             // the other button was pressed.
-            if (touchEvent.Type == 3 || touchEvent.Type == 6)
+            if (touchEvent.Type == TouchEventArgs.TOUCH_UP || touchEvent.Type == TouchEventArgs.TOUCH_RUP)
             {
                 if (s_CapturedObj != null)
                 {
@@ -552,7 +555,7 @@ namespace PCPreview
         /// </summary>
         public static UIElement SetCapture(UIElement obj)
         {
-            UIElement preCapturedObj = (UIElement)s_CapturedObj;
+            UIElement preCapturedObj = s_CapturedObj;
             s_CapturedObj = obj;
             return preCapturedObj;
         }
@@ -562,7 +565,7 @@ namespace PCPreview
         /// </summary>
         public static UIElement GetCapture(UIElement obj)
         {
-            return s_CapturedObj as UIElement;
+            return s_CapturedObj;
         }
     }
 }
