@@ -209,14 +209,14 @@ namespace PCPreview
 			if( m_ZoomFlag == 1 )
 			{
 				WorkImage.ZoomWorkImage(true);
-				// Once no further zoom is possible, the button is dimmed to opacity 0.4 (the value
-				// of FADEINTHUMBIMAGEAMTDURATION), which marks it disabled.
+				// Once no further zoom is possible, the button is dimmed to opacity 0.4, which marks
+				// it disabled.
 				if( !WorkImage.CanZoomWorkImage(true) )
 				{
 					Image zoomImage = FindName("ZoomIn") as Image;
 					BitmapImage bmImage = new BitmapImage(new Uri("pack://application:,,,/zoomin.png"));
 					zoomImage.Source = bmImage;
-					zoomImage.Opacity = MainWindow.FADEINTHUMBIMAGEAMTDURATION;
+					zoomImage.Opacity = 0.4;
 				}
 			}
 			else if( m_ZoomFlag == 2 )
@@ -227,7 +227,7 @@ namespace PCPreview
 					Image zoomImage = FindName("ZoomOut") as Image;
 					BitmapImage bmImage = new BitmapImage(new Uri("pack://application:,,,/zoomout.png"));
 					zoomImage.Source = bmImage;
-					zoomImage.Opacity = MainWindow.FADEINTHUMBIMAGEAMTDURATION;
+					zoomImage.Opacity = 0.4;
 				}
 			}
 		}
@@ -328,7 +328,7 @@ namespace PCPreview
 			{
 				BitmapImage bmImage = new BitmapImage(new Uri("pack://application:,,,/zoomin.png"));
 				zoomImage.Source = bmImage;
-				zoomImage.Opacity = MainWindow.FADEINTHUMBIMAGEAMTDURATION;
+				zoomImage.Opacity = 0.4;
 			}
 			else
 			{
@@ -393,7 +393,7 @@ namespace PCPreview
 			{
 				BitmapImage bmImage = new BitmapImage(new Uri("pack://application:,,,/zoomout.png"));
 				zoomImage.Source = bmImage;
-				zoomImage.Opacity = MainWindow.FADEINTHUMBIMAGEAMTDURATION;
+				zoomImage.Opacity = 0.4;
 			}
 			else
 			{
@@ -744,7 +744,7 @@ namespace PCPreview
 					{
 						Canvas workPanel = FindName("WorkPanel") as Canvas;
 						DoubleAnimation workingOpacity = new DoubleAnimation();
-						workingOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(0.5));
+						workingOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINWORKIMAGEAMTDURATION));
 						Storyboard.SetTarget(workingOpacity, workImage);
 						Storyboard.SetTargetProperty(workingOpacity, new PropertyPath(Image.OpacityProperty));
 						workingOpacity.To = new Nullable<double>(1.0);
@@ -900,7 +900,7 @@ namespace PCPreview
 			this.StopScrollThumbAmt();
 			// ForceWorkMode is a one-shot: it sets the mode for this touch and is cleared at once.
 			this.m_WorkMode = this.m_ForceWorkMode;
-			this.m_ForceWorkMode = 0;
+			this.m_ForceWorkMode = MainWindow.WORKMODE_ALBUM;
 			this.m_AlbumPanelMargin = m_AlbumPanel.Margin;
 		}
 		
@@ -909,7 +909,7 @@ namespace PCPreview
 			TouchEventArgs e = ee as TouchEventArgs;
 			e.Handled = true;
 			
-			if( this.m_WorkMode == 0 )
+			if( this.m_WorkMode == MainWindow.WORKMODE_ALBUM )
 			{
 				// Mode 0 means undecided. Nothing moves until the touch has gone more than 20
 				// units from the down point along either axis.
@@ -921,7 +921,7 @@ namespace PCPreview
 					// 20 give 15, so the touch passes to the thumbnail under it.
 					if( Math.Abs(TouchInput.CurrentPoint.X-TouchInput.DownPoint.X) / MainWindow.SCROLLTHUMBRATE > Math.Abs(TouchInput.CurrentPoint.Y-TouchInput.DownPoint.Y) )
 					{
-						m_WorkMode = 1;
+						m_WorkMode = MainWindow.WORKMODE_WORK;
 					}
 					else
 					{
@@ -946,10 +946,11 @@ namespace PCPreview
 						if( index < elements.Count )
 						{
 							// The thumbnail gets capture and a synthetic TOUCH_DOWN with
-							// ForceWorkMode set to 1, so it takes over the rest of this touch.
+							// ForceWorkMode set to WORKMODE_WORK, so it takes over the rest of
+							// this touch.
 							TouchInput.SetCapture(element);
 							
-							element.ForceWorkMode = 1;
+							element.ForceWorkMode = MainWindow.WORKMODE_WORK;
 							TouchEventArgs args = new TouchEventArgs(TouchInput.TouchEvent);
 							args.Type = TouchEventArgs.TOUCH_DOWN;
 							args.Location = e.Location;
@@ -963,7 +964,7 @@ namespace PCPreview
 					}
 				}
 			}
-			if( m_WorkMode == 1 )
+			if( m_WorkMode == MainWindow.WORKMODE_WORK )
 			{
 				// The margin is rebuilt from the value saved at touch down plus the whole travel,
 				// not added step by step, so missed move events cause no drift.
@@ -1058,7 +1059,7 @@ namespace PCPreview
 			e.Handled = true;
 			// Only a horizontal drag (mode 1) scrolls or throws the strip; a tap, or a drag handed
 			// to a thumbnail, ends here.
-			if( m_WorkMode != 1 )
+			if( m_WorkMode != MainWindow.WORKMODE_WORK )
 			{
 				return;
 			}

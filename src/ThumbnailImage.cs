@@ -127,7 +127,7 @@ namespace PCPreview {
                         // Sideways wins only when dx is more than twice dy: dx 50, dy 20 gives 25
                         // > 20, strip; dx 50, dy 30 gives a preview.
                         if (Math.Abs(TouchInput.CurrentPoint.X -
-                                     TouchInput.DownPoint.X) / 2 >
+                                     TouchInput.DownPoint.X) / MainWindow.SCROLLTHUMBRATE >
                                 Math.Abs(TouchInput.CurrentPoint.Y -
                                          TouchInput.DownPoint.Y)) {
                             mode = MainWindow.WORKMODE_ALBUM;
@@ -180,8 +180,8 @@ namespace PCPreview {
                         m_DragImage.Source = Source;
                     }
                     m_DragImage.Stretch = Stretch.Uniform;
-                    m_DragImage.Width = 82.0;
-                    m_DragImage.Height = 82.0;
+                    m_DragImage.Width = MainWindow.THUMBNAILSIZE;
+                    m_DragImage.Height = MainWindow.THUMBNAILSIZE;
 
                     double width = this.ActualHeight;
                     double height = this.ActualWidth;
@@ -211,8 +211,8 @@ namespace PCPreview {
                     d = 0;
                 }
 
-                m_DragImage.Width = 82.0 + d;
-                m_DragImage.Height = 82.0 + d;
+                m_DragImage.Width = MainWindow.THUMBNAILSIZE + d;
+                m_DragImage.Height = MainWindow.THUMBNAILSIZE + d;
 
                 // Subtracting d/2 on both axes grows the preview about its centre while it follows
                 // the finger; 100 px up gives 182 px, shifted 50 left and up.
@@ -339,8 +339,8 @@ namespace PCPreview {
                 } else {
                     // back to thumb position
                     Point backto = new Point(
-                            (this.ActualWidth - 82.0) / 2,
-                            (this.ActualHeight - 82.0) / 2);
+                            (this.ActualWidth - MainWindow.THUMBNAILSIZE) / 2,
+                            (this.ActualHeight - MainWindow.THUMBNAILSIZE) / 2);
                     // Target is the 82 px box centred on this thumbnail, in RootPanel coordinates.
                     backto = this.TranslatePoint(backto, rootPanel);
 
@@ -364,7 +364,7 @@ namespace PCPreview {
                     Storyboard.SetTarget(da2, m_DragImage);
                     Storyboard.SetTargetProperty(da2, new PropertyPath(
                             Canvas.WidthProperty));
-                    da2.To = 82.0;
+                    da2.To = MainWindow.THUMBNAILSIZE;
 
                     // if we are using height == width in Uniform mode,
                     // scale down is influenced by width, that h=w pretends
@@ -375,7 +375,7 @@ namespace PCPreview {
                     Storyboard.SetTarget(da3, m_DragImage);
                     Storyboard.SetTargetProperty(da3, new PropertyPath(
                             Canvas.HeightProperty));
-                    da3.To = 82.0;
+                    da3.To = MainWindow.THUMBNAILSIZE;
 
                     // Kept in a field so TouchDown can cancel it; its Completed handler hands
                     // Source and Index back to this thumbnail.

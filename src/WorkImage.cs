@@ -749,12 +749,12 @@ namespace PCPreview
                     // thumbnail would have. The placeholder then gets -1 and grows from 0 to that
                     // width, pushing neighbours apart.
                     m_PreScrollThumbImage.Index = this.Index;
-                    m_PreScrollThumbImage.UpdateSize(82, 82, false);
+                    m_PreScrollThumbImage.UpdateSize(MainWindow.THUMBNAILSIZE, MainWindow.THUMBNAILSIZE, false);
 
                     double originalWidth = m_PreScrollThumbImage.Width;
                     m_PreScrollThumbImage.Index = -1;
                     m_PreScrollThumbImage.Width = 0;
-                    m_PreScrollThumbImage.Margin = new Thickness(8.0, 0, 0, 0);
+                    m_PreScrollThumbImage.Margin = new Thickness(MainWindow.THUMB_MARGIN_LEFT, 0, 0, 0);
 
                     albumPanel.Children.Insert(m_PreScrollThumbIndex, m_PreScrollThumbImage);
 
@@ -883,7 +883,7 @@ namespace PCPreview
                     ThumbnailImage ti = new ThumbnailImage();
                     ti.Index = this.Index;
                     ti.UpdateImageSource();
-                    ti.UpdateSize(82, 82, false);
+                    ti.UpdateSize(MainWindow.THUMBNAILSIZE, MainWindow.THUMBNAILSIZE, false);
 
                     // Falls back to the work image's bitmap when no thumbnail is loaded yet.
                     if (ti.Source == null)
@@ -891,7 +891,7 @@ namespace PCPreview
                         ti.Source = this.Source;
                     }
 
-                    ti.Margin = new Thickness(8.0, 0, 0, 0);
+                    ti.Margin = new Thickness(MainWindow.THUMB_MARGIN_LEFT, 0, 0, 0);
                     albumPanel.Children.Insert(hIndex, ti);
                     workPanel.Children.Remove(this);
 
@@ -905,7 +905,7 @@ namespace PCPreview
                     }
 
                     DoubleAnimation da = new DoubleAnimation();
-                    da.Duration = new Duration(TimeSpan.FromSeconds(0.4));
+                    da.Duration = new Duration(TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
 
                     Storyboard.SetTarget(da, ti);
                     Storyboard.SetTargetProperty(da, new PropertyPath(TouchedImage.OpacityProperty));
