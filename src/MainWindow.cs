@@ -242,13 +242,13 @@ namespace PCPreview
 			
 			Canvas rootPanel = FindName("RootPanel") as Canvas;
 			Canvas toolPanel = MainWindow.s_MainWindow.FindName("ToolPanel") as Canvas;
-			DoubleAnimation toolOpacy = new DoubleAnimation();
-        	toolOpacy.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
-        	Storyboard.SetTarget(toolOpacy, toolPanel);
-			Storyboard.SetTargetProperty(toolOpacy, new PropertyPath(Image.OpacityProperty));
-			toolOpacy.To = new Nullable<double>(0.0);
+			DoubleAnimation toolOpacity = new DoubleAnimation();
+        	toolOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
+        	Storyboard.SetTarget(toolOpacity, toolPanel);
+			Storyboard.SetTargetProperty(toolOpacity, new PropertyPath(Image.OpacityProperty));
+			toolOpacity.To = new Nullable<double>(0.0);
 			m_HideToolSB = new Storyboard();
-			m_HideToolSB.Children.Add(toolOpacy);
+			m_HideToolSB.Children.Add(toolOpacity);
 			m_HideToolSB.Completed += new EventHandler(this.HideToolSBCompleted);
 			// The fade is begun as controllable on RootPanel so that Stop(rootPanel) can end it; a
 			// mouse entering the tool during the fade cancels it this way.
@@ -438,15 +438,15 @@ namespace PCPreview
 		
 		private void WindowSizeChanged(object sender, SizeChangedEventArgs args)
 		{
-			Image ExitImage = FindName("ExitImage") as Image;
-			if( ExitImage != null )
+			Image exitImage = FindName("ExitImage") as Image;
+			if( exitImage != null )
 			{
 				Size size = args.NewSize;
 				
 				// Keeps the exit button 30 from the right edge and 20 from the top; its
 				// ActualWidth is 0 until it has been laid out.
-				Canvas.SetLeft(ExitImage, (size.Width-ExitImage.ActualWidth-30));
-				Canvas.SetTop(ExitImage, 20);
+				Canvas.SetLeft(exitImage, (size.Width-exitImage.ActualWidth-30));
+				Canvas.SetTop(exitImage, 20);
 			}
 		}
 		
@@ -705,15 +705,15 @@ namespace PCPreview
 					
 					if( imageData.WorkImage == null && thumbImage.Index != 0 )
 					{
-						DoubleAnimation toolOpacy = new DoubleAnimation();
-						toolOpacy.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
-						Storyboard.SetTarget(toolOpacy, thumbImage);
-						Storyboard.SetTargetProperty(toolOpacy, new PropertyPath(Image.OpacityProperty));
-						toolOpacy.From = new Nullable<double>(0.3);
-						toolOpacy.To = new Nullable<double>(1.0);
+						DoubleAnimation thumbOpacity = new DoubleAnimation();
+						thumbOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
+						Storyboard.SetTarget(thumbOpacity, thumbImage);
+						Storyboard.SetTargetProperty(thumbOpacity, new PropertyPath(Image.OpacityProperty));
+						thumbOpacity.From = new Nullable<double>(0.3);
+						thumbOpacity.To = new Nullable<double>(1.0);
 						
 						Storyboard sb = new Storyboard();
-						sb.Children.Add(toolOpacy);
+						sb.Children.Add(thumbOpacity);
 						sb.Begin(m_AlbumPanel, HandoffBehavior.SnapshotAndReplace, true);
 					}
 				}

@@ -183,11 +183,9 @@ namespace PCPreview {
                     m_DragImage.Width = MainWindow.THUMBNAILSIZE;
                     m_DragImage.Height = MainWindow.THUMBNAILSIZE;
 
-                    double width = this.ActualHeight;
-                    double height = this.ActualWidth;
                     m_DragImageOrigin = new Point(
-                            (height - m_DragImage.Width) / 2,
-                            (width - m_DragImage.Height) / 2);
+                            (this.ActualWidth - m_DragImage.Width) / 2,
+                            (this.ActualHeight - m_DragImage.Height) / 2);
                     m_DragImageOrigin = this.TranslatePoint(m_DragImageOrigin, rootPanel);
 
                     Canvas.SetLeft(m_DragImage, m_DragImageOrigin.X);

@@ -70,9 +70,9 @@ namespace PCPreview
         // 当前的动画
         Storyboard m_WorkSB = null;        
 
-        // 当前点
-        double m_Angle1 = 0.0;
         // 上一个点
+        double m_Angle1 = 0.0;
+        // 当前点
         double m_Angle2 = 0.0;
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace PCPreview
         /// <summary>
         /// Same as AngleByThreePoint but without the wrap, so the result lies in (-360, 360).
         /// </summary>
-        public static double AngleByThreePoint1(Point aPt, Point bPt, Point cPt)
+        public static double AngleByThreePointUnwrapped(Point aPt, Point bPt, Point cPt)
         {
             aPt.X -= bPt.X;
             aPt.Y -= bPt.Y;
@@ -658,9 +658,9 @@ namespace PCPreview
                     Point cPt = MainWindow.s_MainWindow.TranslatePoint(TouchInput.CurrentPoint, workPanel);
 
                     // 如果是90度附近的点，则认为是旋转操作
-                    double bcd = WorkImage.AngleByThreePoint(imageCenterPt, aPt, cPt);
-                    if ((bcd > 45 && bcd < 135)
-                        || (bcd > 225 && bcd < 315))
+                    double angle = WorkImage.AngleByThreePoint(imageCenterPt, aPt, cPt);
+                    if ((angle > 45 && angle < 135)
+                        || (angle > 225 && angle < 315))
                     {
                         m_WorkMode = WORKMODEROTATE;
                         
@@ -806,7 +806,7 @@ namespace PCPreview
                 Point cPt = MainWindow.s_MainWindow.TranslatePoint(TouchInput.CurrentPoint, workPanel);
                 // Rotation about the image centre from the down point to the current point,
                 // clockwise positive. It matches Matrix.Rotate on screen.
-                double dXg = WorkImage.AngleByThreePoint(aPt, imageCenterPt, cPt);
+                double angle = WorkImage.AngleByThreePoint(aPt, imageCenterPt, cPt);
 
                 Matrix matrix = new Matrix();
                 matrix.Append(m_Matrix);
@@ -816,7 +816,7 @@ namespace PCPreview
                 // linear part turns and the image keeps its place.
                 matrix.Translate(-xOffset1, -yOffset1);
 
-                matrix.Rotate(dXg);
+                matrix.Rotate(angle);
 
                 matrix.Translate(xOffset1, yOffset1);
 
@@ -828,7 +828,7 @@ namespace PCPreview
                 // The previous and latest cumulative angles are kept for the release speed in
                 // TouchUp.
                 m_Angle1 = m_Angle2;
-                m_Angle2 = dXg;
+                m_Angle2 = angle;
 
                 HideZoomTool();
                 MainWindow.s_MainWindow.StopHideToolTimer();
@@ -996,14 +996,14 @@ namespace PCPreview
                         offsetFinalResultMatrix.OffsetX += offsetPt.X;
                         offsetFinalResultMatrix.OffsetY += offsetPt.Y;
 
-                        KeyTime stmct6Stop = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(t));
-                        TranslateMatrixKeyFrame stmct6 = new TranslateMatrixKeyFrame(offsetFinalResultMatrix, stmct6Stop);
-                        stmct6.Duration = t;
-                        stmct6.XV = vx;
-                        stmct6.YV = vy;
-                        stmct6.XA = xa;
-                        stmct6.YA = ya;
-                        ma.KeyFrames.Add(stmct6);
+                        KeyTime backKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(t));
+                        TranslateMatrixKeyFrame backFrame = new TranslateMatrixKeyFrame(offsetFinalResultMatrix, backKeyTime);
+                        backFrame.Duration = t;
+                        backFrame.XV = vx;
+                        backFrame.YV = vy;
+                        backFrame.XA = xa;
+                        backFrame.YA = ya;
+                        ma.KeyFrames.Add(backFrame);
 
                         Storyboard.SetTarget(ma, this);
 
@@ -1079,23 +1079,23 @@ namespace PCPreview
                                 MatrixAnimationUsingKeyFrames ma = new MatrixAnimationUsingKeyFrames();
                                 ma.KeyFrames = new MatrixKeyFrameCollection();
 
-                                KeyTime stmct0Stop = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.0));
-                                TranslateMatrixKeyFrame stmct0 = new TranslateMatrixKeyFrame(finalResultMatrix, stmct0Stop);
-                                ma.KeyFrames.Add(stmct0);
+                                KeyTime preKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.0));
+                                TranslateMatrixKeyFrame preFrame = new TranslateMatrixKeyFrame(finalResultMatrix, preKeyTime);
+                                ma.KeyFrames.Add(preFrame);
 
                                 Matrix offsetFinalResultMatrix = new Matrix();
                                 offsetFinalResultMatrix.Append(mt.Matrix);
                                 offsetFinalResultMatrix.OffsetX += offsetPt.X;
                                 offsetFinalResultMatrix.OffsetY += offsetPt.Y;
 
-                                KeyTime stmctStop1 = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt1));
-                                TranslateMatrixKeyFrame stmct1 = new TranslateMatrixKeyFrame(offsetFinalResultMatrix, stmctStop1);
-                                stmct1.Duration = tt1;
-                                stmct1.XV = vx;
-                                stmct1.YV = vy;
-                                stmct1.XA = xa;
-                                stmct1.YA = ya;
-                                ma.KeyFrames.Add(stmct1);
+                                KeyTime flingKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt1));
+                                TranslateMatrixKeyFrame flingFrame = new TranslateMatrixKeyFrame(offsetFinalResultMatrix, flingKeyTime);
+                                flingFrame.Duration = tt1;
+                                flingFrame.XV = vx;
+                                flingFrame.YV = vy;
+                                flingFrame.XA = xa;
+                                flingFrame.YA = ya;
+                                ma.KeyFrames.Add(flingFrame);
 
                                 double tt2 = 0.0;
                                 // 如果最后位置不在最佳位置时需要反弹回来。
@@ -1114,19 +1114,19 @@ namespace PCPreview
                                     tt2 = WorkImage.CalcDurationByS(WorkImage.WORKIMAGEMOVEACCELERATION, offset);
 
                                     double vx1 = v1 * finalOffset.X / offset;
-                                    double vy2 = v1 * finalOffset.Y / offset;
+                                    double vy1 = v1 * finalOffset.Y / offset;
 
                                     double xa2 = (WorkImage.WORKIMAGEMOVEACCELERATION * Math.Abs(finalOffset.X)) / offset;
                                     double ya2 = (WorkImage.WORKIMAGEMOVEACCELERATION * Math.Abs(finalOffset.Y)) / offset;
 
-                                    KeyTime stmctStop2 = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt1 + tt2));
-                                    TranslateMatrixKeyFrame stmct2 = new TranslateMatrixKeyFrame(offset2FinalResultMatrix, stmctStop2);
-                                    stmct2.Duration = tt2;
-                                    stmct2.XV = vx1;
-                                    stmct2.YV = vy2;
-                                    stmct2.XA = xa2;
-                                    stmct2.YA = ya2;
-                                    ma.KeyFrames.Add(stmct2);
+                                    KeyTime backKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt1 + tt2));
+                                    TranslateMatrixKeyFrame backFrame = new TranslateMatrixKeyFrame(offset2FinalResultMatrix, backKeyTime);
+                                    backFrame.Duration = tt2;
+                                    backFrame.XV = vx1;
+                                    backFrame.YV = vy1;
+                                    backFrame.XA = xa2;
+                                    backFrame.YA = ya2;
+                                    ma.KeyFrames.Add(backFrame);
                                 }
 
                                 ma.Duration = new Duration(TimeSpan.FromSeconds(tt1 + tt2));
@@ -1168,9 +1168,9 @@ namespace PCPreview
                         Matrix finalResultMatrix = new Matrix();
                         finalResultMatrix.Append(mt.Matrix);
 
-                        KeyTime stmct0Stop = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.0));
-                        RotateMatrixKeyFrame stmct0 = new RotateMatrixKeyFrame(finalResultMatrix, stmct0Stop);
-                        ma.KeyFrames.Add(stmct0);
+                        KeyTime preKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.0));
+                        RotateMatrixKeyFrame preFrame = new RotateMatrixKeyFrame(finalResultMatrix, preKeyTime);
+                        ma.KeyFrames.Add(preFrame);
 
                         Point location = new Point(Canvas.GetLeft(this), Canvas.GetTop(this));
                         double width = this.Width;
@@ -1196,22 +1196,22 @@ namespace PCPreview
                         // Degrees per second, scaled by 0.6 and capped at ±1600. For example, a
                         // 10° step over 20 ms gives 500, scaling to 300. That coasts 300²/720 =
                         // 125° over 0.83 s. With only one move event, m_Angle1 is still 0.
-                        double dGS = (m_Angle2 - m_Angle1) / (TouchInput.MoveTimestamp2 - TouchInput.MoveTimestamp1) * 1000;
-                        dGS *= WorkImage.WORKIMAGEROTATEVRATE;
+                        double rotateV = (m_Angle2 - m_Angle1) / (TouchInput.MoveTimestamp2 - TouchInput.MoveTimestamp1) * 1000;
+                        rotateV *= WorkImage.WORKIMAGEROTATEVRATE;
 
-                        if (Math.Abs(dGS) > WorkImage.WORKIMAGEROTATEMAXV)
+                        if (Math.Abs(rotateV) > WorkImage.WORKIMAGEROTATEMAXV)
                         {
-                            if (dGS < 0)
+                            if (rotateV < 0)
                             {
-                                dGS = -WorkImage.WORKIMAGEROTATEMAXV;
+                                rotateV = -WorkImage.WORKIMAGEROTATEMAXV;
                             }
                             else
                             {
-                                dGS = WorkImage.WORKIMAGEROTATEMAXV;
+                                rotateV = WorkImage.WORKIMAGEROTATEMAXV;
                             }
                         }
-                        double totalAngle = WorkImage.CalcDistance(WorkImage.WORKIMAGEROTATEACCELERATION, dGS);
-                        if (dGS < 0)
+                        double totalAngle = WorkImage.CalcDistance(WorkImage.WORKIMAGEROTATEACCELERATION, rotateV);
+                        if (rotateV < 0)
                         {
                             totalAngle = -totalAngle;
                         }
@@ -1226,14 +1226,14 @@ namespace PCPreview
 
                         matrix.Translate(xOffset1, yOffset1);
 
-                        double tt = WorkImage.CalcDurationByV(WorkImage.WORKIMAGEROTATEACCELERATION, dGS);
+                        double tt = WorkImage.CalcDurationByV(WorkImage.WORKIMAGEROTATEACCELERATION, rotateV);
 
-                        KeyTime stmctStop1 = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt));
-                        RotateMatrixKeyFrame stmct1 = new RotateMatrixKeyFrame(matrix, stmctStop1);
-                        stmct1.A = WorkImage.WORKIMAGEROTATEACCELERATION;
-                        stmct1.V = dGS;
-                        stmct1.Duration = tt;
-                        ma.KeyFrames.Add(stmct1);
+                        KeyTime spinKeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(tt));
+                        RotateMatrixKeyFrame spinFrame = new RotateMatrixKeyFrame(matrix, spinKeyTime);
+                        spinFrame.A = WorkImage.WORKIMAGEROTATEACCELERATION;
+                        spinFrame.V = rotateV;
+                        spinFrame.Duration = tt;
+                        ma.KeyFrames.Add(spinFrame);
 
                         ma.Duration = new Duration(TimeSpan.FromSeconds(tt));
 
@@ -1428,7 +1428,7 @@ namespace PCPreview
             // matrix works in.
             Point aPt = new Point(m_RotateCenter.X - imageCenterPt.X, m_RotateCenter.Y - imageCenterPt.Y);
 
-            double bcd = args.Angle();
+            double angle = args.Angle();
 
             Matrix matrix = new Matrix();
             matrix.Append(m_Matrix);
@@ -1437,7 +1437,7 @@ namespace PCPreview
             double yOffset = matrix.OffsetY;
 
             matrix.Translate(-xOffset, -yOffset);
-            matrix.RotateAt(-bcd, aPt.X, aPt.Y);
+            matrix.RotateAt(-angle, aPt.X, aPt.Y);
             matrix.Translate(xOffset, yOffset);
 
             MatrixTransform mt = new MatrixTransform();
