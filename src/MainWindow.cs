@@ -246,7 +246,7 @@ namespace PCPreview
         	toolOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
         	Storyboard.SetTarget(toolOpacity, toolPanel);
 			Storyboard.SetTargetProperty(toolOpacity, new PropertyPath(Image.OpacityProperty));
-			toolOpacity.To = new Nullable<double>(0.0);
+			toolOpacity.To = 0.0;
 			m_HideToolSB = new Storyboard();
 			m_HideToolSB.Children.Add(toolOpacity);
 			m_HideToolSB.Completed += new EventHandler(this.HideToolSBCompleted);
@@ -709,8 +709,8 @@ namespace PCPreview
 						thumbOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINTHUMBIMAGEAMTDURATION));
 						Storyboard.SetTarget(thumbOpacity, thumbImage);
 						Storyboard.SetTargetProperty(thumbOpacity, new PropertyPath(Image.OpacityProperty));
-						thumbOpacity.From = new Nullable<double>(0.3);
-						thumbOpacity.To = new Nullable<double>(1.0);
+						thumbOpacity.From = 0.3;
+						thumbOpacity.To = 1.0;
 						
 						Storyboard sb = new Storyboard();
 						sb.Children.Add(thumbOpacity);
@@ -747,7 +747,7 @@ namespace PCPreview
 						workingOpacity.Duration = new Duration(System.TimeSpan.FromSeconds(MainWindow.FADEINWORKIMAGEAMTDURATION));
 						Storyboard.SetTarget(workingOpacity, workImage);
 						Storyboard.SetTargetProperty(workingOpacity, new PropertyPath(Image.OpacityProperty));
-						workingOpacity.To = new Nullable<double>(1.0);
+						workingOpacity.To = 1.0;
 						
 						Storyboard sb = new Storyboard();
 						sb.Children.Add(workingOpacity);
@@ -1015,7 +1015,6 @@ namespace PCPreview
 					refV = -refV;
 				}
 				double seconds = WorkImage.CalcDurationByS(MainWindow.THUMBMOVEACCELERATION, Math.Abs(refOffset));
-				double a = MainWindow.THUMBMOVEACCELERATION;
 				
 				ThicknessAnimationUsingKeyFrames move = new ThicknessAnimationUsingKeyFrames();
 				move.Duration = new Duration(System.TimeSpan.FromSeconds(seconds));
@@ -1024,14 +1023,13 @@ namespace PCPreview
 				AThicknessKeyFrame thicknessframe = new AThicknessKeyFrame(m_AlbumPanel.Margin, keyTime);
 				move.KeyFrames.Add(thicknessframe);
 				
-				Thickness bufThickness = m_AlbumPanel.Margin;
-				Thickness newThick = new Thickness(bufThickness.Left, m_AlbumPanel.Margin.Top, m_AlbumPanel.Margin.Right, m_AlbumPanel.Margin.Bottom);
+				Thickness newThick = m_AlbumPanel.Margin;
 				newThick.Left += refOffset;
 				keyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(System.TimeSpan.FromSeconds(seconds));
 				thicknessframe = new AThicknessKeyFrame(newThick, keyTime);
 				thicknessframe.Duration = seconds;
 				thicknessframe.V = refV;
-				thicknessframe.A = a;
+				thicknessframe.A = MainWindow.THUMBMOVEACCELERATION;
 				move.KeyFrames.Add(thicknessframe);
 				
 				// The animation finds AlbumPanel by name through tray. Stop in StopScrollThumbAmt
@@ -1077,7 +1075,6 @@ namespace PCPreview
 					refV = -refV;
 				}
 				double seconds0 = WorkImage.CalcDurationByS(MainWindow.THUMBMOVEACCELERATION, Math.Abs(refOffset));
-				double a = MainWindow.THUMBMOVEACCELERATION;
 				
 				ThicknessAnimationUsingKeyFrames move = new ThicknessAnimationUsingKeyFrames();
 				move.Duration = new Duration(System.TimeSpan.FromSeconds(seconds0));
@@ -1086,14 +1083,13 @@ namespace PCPreview
 				AThicknessKeyFrame thicknessframe = new AThicknessKeyFrame(m_AlbumPanel.Margin, keyTime);
 				move.KeyFrames.Add(thicknessframe);
 				
-				Thickness bufThickness = m_AlbumPanel.Margin;
-				Thickness newThick = new Thickness(bufThickness.Left, m_AlbumPanel.Margin.Top, m_AlbumPanel.Margin.Right, m_AlbumPanel.Margin.Bottom);
+				Thickness newThick = m_AlbumPanel.Margin;
 				newThick.Left += refOffset;
 				keyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(System.TimeSpan.FromSeconds(seconds0));
 				thicknessframe = new AThicknessKeyFrame(newThick, keyTime);
 				thicknessframe.Duration = seconds0;
 				thicknessframe.V = refV;
-				thicknessframe.A = a;
+				thicknessframe.A = MainWindow.THUMBMOVEACCELERATION;
 				move.KeyFrames.Add(thicknessframe);
 				
 				Storyboard.SetTargetName(move, "AlbumPanel");
@@ -1112,7 +1108,7 @@ namespace PCPreview
 				// where it was dragged.
 				if( Math.Abs(point2.X-point1.X) > MainWindow.THUMBSCROLLAMTMINLENGTH )
 				{
-					double dist = (double)(point2.X-point1.X);
+					double dist = point2.X-point1.X;
 					// The factor 1000 turns the per-timestamp-unit rate of the last two move
 					// samples into a per-second speed. For example, 30 over 20 gives 1500, which
 					// THUMBMOVEVRATE halves to 750. 100 over 10 gives 5000, halved to 2500 and
@@ -1154,8 +1150,7 @@ namespace PCPreview
 					KeyTime keyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(System.TimeSpan.FromSeconds(0));
 					AThicknessKeyFrame thicknessframe = new AThicknessKeyFrame(m_AlbumPanel.Margin, keyTime);
 					move.KeyFrames.Add(thicknessframe);
-					Thickness bufThickness = m_AlbumPanel.Margin;
-					Thickness newThick = new Thickness(bufThickness.Left, m_AlbumPanel.Margin.Top, m_AlbumPanel.Margin.Right, m_AlbumPanel.Margin.Bottom);
+					Thickness newThick = m_AlbumPanel.Margin;
 					newThick.Left += realOffset;
 					keyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(System.TimeSpan.FromSeconds(seconds0));
 					thicknessframe = new AThicknessKeyFrame(newThick, keyTime);
@@ -1167,8 +1162,7 @@ namespace PCPreview
 					double seconds1 = 0;
 					if( realOffset != realS )
 					{
-						bufThickness = m_AlbumPanel.Margin;
-						newThick = new Thickness(bufThickness.Left, m_AlbumPanel.Margin.Top, m_AlbumPanel.Margin.Right, m_AlbumPanel.Margin.Bottom);
+						newThick = m_AlbumPanel.Margin;
 						newThick.Left += realS;
 						realS -= realOffset;
 						double secondS = Math.Abs(realS);

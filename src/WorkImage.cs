@@ -587,9 +587,8 @@ namespace PCPreview
             double width = this.Width;
             double height = this.Height;
 
-            FrameworkElement actualElement = this as FrameworkElement;
-            double actualW = actualElement.ActualWidth;
-            double actualH = actualElement.ActualHeight;
+            double actualW = this.ActualWidth;
+            double actualH = this.ActualHeight;
 
             double borderW, borderH;
             if (actualW > actualH)
@@ -686,8 +685,6 @@ namespace PCPreview
 
                 this.RenderTransform = mt;
 
-                FrameworkElement workPanel = MainWindow.s_MainWindow.FindName("WorkPanel") as FrameworkElement;
-                FrameworkElement dockPanel = MainWindow.s_MainWindow.FindName("DockPanel") as FrameworkElement;
                 StackPanel albumPanel = MainWindow.s_MainWindow.FindName("AlbumPanel") as StackPanel;
 
                 // 将图片拖到非显示区域里面
@@ -850,7 +847,6 @@ namespace PCPreview
             
             Canvas rootPanel = MainWindow.s_MainWindow.FindName("RootPanel") as Canvas;
             Canvas workPanel = MainWindow.s_MainWindow.FindName("WorkPanel") as Canvas;
-            FrameworkElement dockPanel = MainWindow.s_MainWindow.FindName("DockPanel") as FrameworkElement;
             StackPanel albumPanel = MainWindow.s_MainWindow.FindName("AlbumPanel") as StackPanel;
 
             if (m_WorkMode == WORKMODEMOVE)
@@ -1031,7 +1027,7 @@ namespace PCPreview
                             if (Math.Abs(TouchInput.MovePoint2.X - TouchInput.MovePoint1.X) > 5
                                 || Math.Abs(TouchInput.MovePoint2.Y - TouchInput.MovePoint1.Y) > 5)
                             {
-                                Rect refWallRect = new Rect(wallRect.Left, wallRect.Top, wallRect.Width, wallRect.Height);
+                                Rect refWallRect = wallRect;
                                 // The fling may overshoot the final wall by up to MAXREFDIST on
                                 // each side. The second key frame then springs the image back to
                                 // the offset clamped against the real wall.
